@@ -6,6 +6,63 @@ using System.Windows.Forms;
 
 namespace ObleRio
 {
+    /// <summary>
+    /// The shared look of ObleRio's windows (colours, fonts, images, buttons) and their common
+    /// helpers.
+    /// </summary>
+    public static class Ky
+    {
+        public static readonly Color Red = Color.FromArgb(200, 30, 45), Yellow = Color.FromArgb(250, 190, 30),
+            Dark = Color.FromArgb(35, 40, 50), Gray = Color.FromArgb(110, 115, 125), Back = Color.FromArgb(243, 244, 246);
+        public static readonly Font UiFont = new Font("Segoe UI", 9.5f), UiBold = new Font("Segoe UI", 9.5f, FontStyle.Bold),
+            TitleFont = new Font("Segoe UI", 16f, FontStyle.Bold), SubFont = new Font("Segoe UI", 9f),
+            Mono = new Font(FontFamily.GenericMonospace, 9.5f);
+        // The art is missing: blank placeholders.
+        public static readonly Icon AppIcon = SystemIcons.Application;
+        public static readonly Image Mark = new Bitmap(48, 48), Logo = new Bitmap(200, 200);
+        public static readonly string Version = typeof(Ky).Assembly.GetName().Version.ToString(3);
+        // The same test KyForm makes for screenshot mode.
+        public static bool ShotMode { get { return Environment.GetCommandLineArgs().Any(a => a.StartsWith("--kyshot=")); } }
+
+        /// <summary>
+        /// A flat button; the primary one is filled with the brand red.
+        /// </summary>
+        public static Button Btn(string text, bool primary, EventHandler click)
+        {
+            var b = new Button
+            {
+                Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, Font = primary ? UiBold : UiFont,
+                BackColor = primary ? Red : Color.White, ForeColor = primary ? Color.White : Dark, Margin = new Padding(0, 0, 8, 0)
+            };
+            b.Click += click;
+            return b;
+        }
+
+        public static void OpenUrl(string url)
+        {
+            // Mono can't shell-execute an address; xdg-open hands it to the browser there.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) System.Diagnostics.Process.Start("xdg-open", url);
+            else System.Diagnostics.Process.Start(url);
+        }
+
+        public static void Info(IWin32Window owner, string text)
+        {
+            MessageBox.Show(owner, text, "Məlumat", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        public static void Error(IWin32Window owner, Exception ex, string text)
+        {
+            MessageBox.Show(owner, text + "\n\n" + ex.Message, "Xəta", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        public static void Run(Func<Form> create)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(create());
+        }
+    }
+
     public class KyForm : Form
     {
         protected readonly Panel Body;

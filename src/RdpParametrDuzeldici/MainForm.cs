@@ -206,7 +206,7 @@ namespace ObleRio.RdpParametrDuzeldici
         {
             // Sets the options to 1600×900, 32 bit colour, drive and printer redirection off and
             // clipboard on, then applies them to a fixed sample.
-            _screen.SelectedIndex = 2; _color.SelectedIndex = 1; _multimon.Checked = false;
+            _screen.SelectedIndex = 3; _color.SelectedIndex = 1; _multimon.Checked = false;
             _drives.Checked = true; _printers.Checked = true; _clip.Checked = true;
             var set = Settings();
             var sample = "full address:s:192.168.1.10\r\nusername:s:ADMIN\\1c-admin\r\nscreen mode id:i:2\r\ndesktopwidth:i:1024\r\ndesktopheight:i:768\r\nsession bpp:i:16\r\nredirectdrives:i:1\r\nredirectprinters:i:1\r\nredirectclipboard:i:1\r\naudiomode:i:0\r\nauthentication level:i:2";
