@@ -224,15 +224,16 @@ namespace RdpParametrDuzeldici.Tests
         [InlineData(true)]
         public void ShotMode_WritesPngAndExits(bool about)
         {
-            var png = Path.Combine(Path.GetTempPath(), "shot.png");
+            var png = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
             var p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RdpParametrDuzeldici.exe") + "\" --kyshot=" + png + (about ? " --kyabout" : ""))
                 { UseShellExecute = false });
-            Assert.True(p.WaitForExit(60000));
+            bool exited = p.WaitForExit(60000);
+            if (!exited) p.Kill();
+            Assert.True(exited);
             Assert.Equal(0, p.ExitCode);
             using (var img = Image.FromFile(png))
                 if (about) Assert.True(img.Width < 1200 && img.Height < 780);
                 else Assert.Equal(new Size(1200, 780), img.Size);
         }
-    
     }
 }
