@@ -312,8 +312,8 @@ namespace ObleRio
             var sep = new Panel { Size = new Size(640, 3), Margin = new Padding(0, 14, 0, 10) };
             sep.Paint += (s, e) =>
             {
-                e.Graphics.FillRectangle(new SolidBrush(Ky.Red), 0, 0, sep.Width * 62 / 100, 3);
-                e.Graphics.FillRectangle(new SolidBrush(Ky.Yellow), sep.Width * 62 / 100, 0, sep.Width, 3);
+                using (var b1 = new SolidBrush(Ky.Red)) e.Graphics.FillRectangle(b1, 0, 0, sep.Width * 62 / 100, 3);
+                using (var b2 = new SolidBrush(Ky.Yellow)) e.Graphics.FillRectangle(b2, sep.Width * 62 / 100, 0, sep.Width, 3);
             };
             root.Controls.Add(sep);
 
