@@ -201,7 +201,7 @@ namespace ObleRio
                     // invisible resize and shadow margin included in Bounds; if the call fails,
                     // Bounds is kept.
                     if (DwmGetWindowAttribute(target.Handle, 9 /*EXTENDED_FRAME_BOUNDS*/,
-                            out RECT rc, System.Runtime.InteropServices.Marshal.SizeOf(typeof(RECT))) == 0)
+                            out RECT rc, Marshal.SizeOf(typeof(RECT))) == 0)
                         rect = Rectangle.FromLTRB(rc.L, rc.T, rc.R, rc.B);
 
                     using (var bmp = new Bitmap(rect.Width, rect.Height))
