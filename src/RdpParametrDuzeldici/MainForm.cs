@@ -58,14 +58,14 @@ namespace ObleRio.RdpParametrDuzeldici
 
             // Ortada: fayl siyahısı sol, önizləmə sağ
             var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 320, Orientation = Orientation.Vertical };
-            var lf = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(1) };
-            lf.Controls.Add(_files);
-            lf.Controls.Add(new Label { Text = ".rdp faylları", ForeColor = Color.White, BackColor = Ky.Dark, Dock = DockStyle.Top, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), Font = Ky.UiBold });
-            var rf = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(1) };
-            rf.Controls.Add(_out);
-            rf.Controls.Add(new Label { Text = "Önizləmə / nəticə", ForeColor = Color.White, BackColor = Ky.Dark, Dock = DockStyle.Top, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), Font = Ky.UiBold });
-            split.Panel1.Controls.Add(lf);
-            split.Panel2.Controls.Add(rf);
+            var left = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(1) };
+            left.Controls.Add(_files);
+            left.Controls.Add(new Label { Text = ".rdp faylları", ForeColor = Color.White, BackColor = Ky.Dark, Dock = DockStyle.Top, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), Font = Ky.UiBold });
+            var right = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(1) };
+            right.Controls.Add(_out);
+            right.Controls.Add(new Label { Text = "Önizləmə / nəticə", ForeColor = Color.White, BackColor = Ky.Dark, Dock = DockStyle.Top, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(6, 0, 0, 0), Font = Ky.UiBold });
+            split.Panel1.Controls.Add(left);
+            split.Panel2.Controls.Add(right);
 
             Body.Controls.Add(split);
             Body.Controls.Add(opt);
